@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
 using Microsoft.SharePoint;
-using Microsoft.SharePoint.Workflow;
-using Microsoft.SharePoint.Security;
 using Microsoft.SharePoint.Administration;
 using System.IO;
 
@@ -61,8 +59,8 @@ namespace SharePointRsync
         {
             try
             {
-                string syncTo = this.GetSyncPath((string)properties.ListItem["SyncTo"]);
-                string syncFrom = this.GetSyncPath((string)properties.ListItem["SyncFrom"]);
+                string syncTo = GetSyncPath((string)properties.ListItem["SyncTo"]);
+                string syncFrom = GetSyncPath((string)properties.ListItem["SyncFrom"]);
                 string fileName = Path.GetFileName(syncFrom);
 
                 if (!String.IsNullOrEmpty(syncFrom))
@@ -119,7 +117,7 @@ namespace SharePointRsync
             }
         }
 
-        private string GetSyncPath(string path)
+        internal static string GetSyncPath(string path)
         {
             string sourcePath = (new SPFieldUrlValue(path)).Url.Replace("%20", " ");
             if (sourcePath.IndexOf('.') == -1)

@@ -4,7 +4,6 @@ namespace SharePointRsync
     using System.Security.Authentication;
     using Microsoft.SharePoint;
     using Microsoft.SharePoint.Administration;
-    using HubKey.Net.FrontPageRPC;
     using Ionic.Zip;
 
     /// <summary>
