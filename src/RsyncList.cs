@@ -42,13 +42,16 @@ namespace SharePointRsync
                     job.Schedule = schedule;
                     job.Title = jobName;
                     job.Update();
+                    // The web keeps the job's name, so deactivation finds the job after the site is renamed.
+                    web.AllProperties["RsyncJobName"] = jobName;
+                    web.Update();
                 }
                 catch(Exception ex)
                 {
-                    // Undoes the partial work before rethrowing. If the list was never created,
-                    // the indexer lookup on the next line throws instead.
+                    // Undoes the partial work before rethrowing; a list that was never created is
+                    // skipped.
                     deleteJob(web, _jobName);
-                    web.Lists["File Sync Control"].Delete();
+                    web.Lists.TryGetList("File Sync Control")?.Delete();
                     throw new Exception(ex.Message);
                 }
             }
@@ -59,9 +62,8 @@ namespace SharePointRsync
             using (SPWeb web = properties.Feature.Parent as SPWeb)
             {
                 web.Lists["File Sync Control"].Delete();
-                // The job name is rebuilt from the current site title, so a job created under an
-                // earlier title is not found and stays scheduled.
-                jobName = $"File sync for {web.Title}";
+                // The job name kept at activation, so the job is found under any later site title.
+                jobName = (string)web.AllProperties["RsyncJobName"];
                 deleteJob(web, _jobName);
             }
         }
