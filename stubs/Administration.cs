@@ -82,8 +82,7 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPOneTimeSchedule : SPSchedule
     {
-        public SPOneTimeSchedule(DateTime time) { Time = time; }
-        public DateTime Time { get; }
+        public SPOneTimeSchedule(DateTime time) { }
     }
 
     public enum TraceSeverity { Unexpected }
