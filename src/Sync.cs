@@ -52,13 +52,13 @@ namespace SharePointRsync
                 throw new Exception("'Sync From' source '" + syncFrom + "' does not exist");
 
             string syncTo = RSyncEventHandler.GetSyncPath((string)item["SyncTo"]);
-            Directory.CreateDirectory(syncTo);
             var copied = new List<string>();
             if (!singleFile && (string)item["CreateZip"] == "Yes")
             {
                 string zipPath = syncTo + item.Title + ".zip";
                 if (forceOverwrite || !File.Exists(zipPath) || sources.Any(s => s.Modified > File.GetLastWriteTime(zipPath)))
                 {
+                    Directory.CreateDirectory(syncTo);
                     using (ZipFile zip = new ZipFile())
                     using (FileStream stream = File.Create(zipPath))
                     {

@@ -411,12 +411,13 @@ namespace Microsoft.SharePoint
         /// <summary>Activates the feature: provisions its elements, then calls its receiver.</summary>
         public SPFeature Add(Guid featureId)
         {
-            string file = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FEATURES"), "Feature.xml", SearchOption.AllDirectories)
-                .First(f => new Guid(XDocument.Load(f).Root.Attribute("Id").Value) == featureId);
-            XElement definition = XDocument.Load(file).Root;
+            var found = Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "FEATURES"), "Feature.xml", SearchOption.AllDirectories)
+                .Select(f => (Folder: Path.GetDirectoryName(f), Root: XDocument.Load(f).Root))
+                .First(f => new Guid(f.Root.Attribute("Id").Value) == featureId);
+            XElement definition = found.Root;
             SPWeb web = parent as SPWeb ?? ((SPSite)parent).OpenWeb();
             foreach (XElement manifest in definition.Descendants(Ns + "ElementManifest"))
-                Provision(web, XDocument.Load(Path.Combine(Path.GetDirectoryName(file), manifest.Attribute("Location").Value)).Root);
+                Provision(web, XDocument.Load(Path.Combine(found.Folder, manifest.Attribute("Location").Value)).Root);
 
             var feature = new SPFeature { Parent = parent, receiverType = definition.Attribute("ReceiverClass").Value + ", " + definition.Attribute("ReceiverAssembly").Value };
             feature.Receiver().FeatureActivated(new SPFeatureReceiverProperties { Feature = feature });
