@@ -53,7 +53,7 @@ namespace SharePointRsync
                         {
                             // New jobs sync the whole list (no item ID) without forcing
                             // overwrites.
-                            job = new SharePointRsyncJob(jobName, SPFarm.Local.TimerService, childWeb.Url, list.ID.ToString(), false);
+                            job = new SharePointRsyncJob(jobName, childWeb.Site.WebApplication, childWeb.Url, list.ID.ToString(), false);
                             setJobSchedule(item, jobName, job);
                         }
                     }

@@ -14,7 +14,6 @@ namespace Microsoft.SharePoint.Administration
         internal readonly List<SPSite> Sites = new List<SPSite>();
         internal readonly List<SPJobDefinition> Jobs = new List<SPJobDefinition>();
         internal SPWebApplication WebApplication { get; } = new SPWebApplication();
-        public SPService TimerService { get; } = new SPService();
 
         /// <summary>Host: a new site at the given URL, with its one web.</summary>
         public SPSite AddSite(string url, string title)
@@ -25,10 +24,10 @@ namespace Microsoft.SharePoint.Administration
         }
     }
 
-    /// <summary>Every service shows the farm's one list of jobs.</summary>
     public class SPService
     {
-        public IEnumerable<SPJobDefinition> JobDefinitions => SPFarm.Local.Jobs.ToList();
+        /// <summary>The farm's jobs made under this service.</summary>
+        public IEnumerable<SPJobDefinition> JobDefinitions => SPFarm.Local.Jobs.Where(j => j.service == this).ToList();
     }
 
     public class SPWebApplication : SPService { }
@@ -40,8 +39,9 @@ namespace Microsoft.SharePoint.Administration
 
     public class SPJobDefinition
     {
+        internal readonly SPService service;
         public SPJobDefinition() { }
-        public SPJobDefinition(string name, SPService service) { Name = name; }
+        public SPJobDefinition(string name, SPService service) { Name = name; this.service = service; }
 
         public string Name { get; set; }
         public string Title { get; set; }
