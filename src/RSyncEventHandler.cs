@@ -94,24 +94,25 @@ namespace SharePointRsync
                         }
                     }
 
-                    properties.ListItem["SyncLog"] = (string)properties.ListItem["SyncLog"] + "\n\nItems changed name or path and were removed from " + syncTo + "\n";
+                    properties.AfterProperties["SyncLog"] = (string)properties.ListItem["SyncLog"] + "\n\nItems changed name or path and were removed from " + syncTo + "\n";
                 }
             }
             catch (Exception exception)
             {
                 LogError(exception);
-                properties.ListItem["SyncLog"] = (string)properties.ListItem["SyncLog"] + "\n\nAn error occured when trying to remove your file(s) from the destination. You will have to remove the old destination file manually\n";
+                properties.AfterProperties["SyncLog"] = (string)properties.ListItem["SyncLog"] + "\n\nAn error occured when trying to remove your file(s) from the destination. You will have to remove the old destination file manually\n";
             }
 
         }
 
         private void CheckIfFileNameIsChanged(SPItemEventProperties properties)
         {
-            if ((string)properties.ListItem["SyncFrom"] != (string)properties.AfterProperties["SyncFrom"])
+            // A field missing from AfterProperties was not changed by this update.
+            if (properties.AfterProperties["SyncFrom"] != null && (string)properties.ListItem["SyncFrom"] != (string)properties.AfterProperties["SyncFrom"])
             {
                 DeleteItemFromDestination(properties);
             }
-            else if (properties.ListItem.Title != (string)properties.AfterProperties["Title"] && ((string)properties.ListItem["CreateZip"]).ToString().CompareTo("Yes") == 0)
+            else if (properties.AfterProperties["Title"] != null && properties.ListItem.Title != (string)properties.AfterProperties["Title"] && ((string)properties.ListItem["CreateZip"]).ToString().CompareTo("Yes") == 0)
             {
                 DeleteItemFromDestination(properties);
             }

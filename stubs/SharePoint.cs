@@ -201,6 +201,7 @@ namespace Microsoft.SharePoint
     {
         private readonly SPList list;
         private readonly Dictionary<string, object> values;
+        private readonly HashSet<string> changed = new HashSet<string>();
         internal SPListItem(SPList list, Dictionary<string, object> values) { this.list = list; this.values = new Dictionary<string, object>(values); }
 
         public int ID => values.ContainsKey("ID") ? (int)values["ID"] : 0;
@@ -209,7 +210,7 @@ namespace Microsoft.SharePoint
         public object this[string fieldName]
         {
             get { object value; return values.TryGetValue(fieldName, out value) ? value : null; }
-            set { values[fieldName] = value; }
+            set { values[fieldName] = value; changed.Add(fieldName); }
         }
 
         /// <summary>Saves a user's edit: the ItemUpdating receivers run first, then Modified is set.</summary>
@@ -237,7 +238,8 @@ namespace Microsoft.SharePoint
             list.stored.Remove(ID);
         }
 
-        /// <summary>Calls the receivers of the stored item's content type, with the stored values and the new ones.</summary>
+        /// <summary>Calls the receivers of the stored item's content type, with the stored values and the fields set since
+        /// the item was read; what the receivers put in AfterProperties is saved.</summary>
         private void Fire(SPEventReceiverType type)
         {
             Dictionary<string, object> before = list.stored[ID];
@@ -245,9 +247,10 @@ namespace Microsoft.SharePoint
             foreach (SPEventReceiverDefinition definition in contentType.EventReceivers.definitions.Where(d => d.Type == type).OrderBy(d => d.SequenceNumber).ToList())
             {
                 var receiver = (SPItemEventReceiver)Activator.CreateInstance(Type.GetType(definition.Class + ", " + definition.Assembly, true));
-                var properties = new SPItemEventProperties { ListItem = new SPListItem(list, before), AfterProperties = new Hashtable(values), BeforeProperties = new Hashtable(), UserLoginName = SPSecurity.UserLoginName };
+                var properties = new SPItemEventProperties { ListItem = new SPListItem(list, before), AfterProperties = new Hashtable(changed.ToDictionary(f => f, f => values[f])), BeforeProperties = new Hashtable(), UserLoginName = SPSecurity.UserLoginName };
                 if (type == SPEventReceiverType.ItemUpdating) receiver.ItemUpdating(properties);
                 else receiver.ItemDeleting(properties);
+                foreach (DictionaryEntry entry in properties.AfterProperties) values[(string)entry.Key] = entry.Value;
             }
         }
     }
