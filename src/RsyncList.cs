@@ -21,7 +21,7 @@ namespace SharePointRsync
 
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
-            using (SPWeb web = properties.Feature.Parent as SPWeb)
+            SPWeb web = properties.Feature.Parent as SPWeb; // the caller's web, not disposed here
             {
                 try
                 {
@@ -59,7 +59,7 @@ namespace SharePointRsync
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
-            using (SPWeb web = properties.Feature.Parent as SPWeb)
+            SPWeb web = properties.Feature.Parent as SPWeb; // the caller's web, not disposed here
             {
                 web.Lists["File Sync Control"].Delete();
                 // The job name kept at activation, so the job is found under any later site title.

@@ -69,13 +69,14 @@ namespace SharePointRsync
         /// </summary>
         public static SPList GetListByUrl(string listUrl)
         {
-            using (SPSite site = new SPSite(listUrl))
+            // The site and web stay open: the caller reads the list, its Fields and its ParentWeb.
+            SPSite site = new SPSite(listUrl);
             {
                 if (site == null)
                 {
                     throw new SPException("Unable to locate site.");
                 }
-                using (SPWeb web = site.OpenWeb())
+                SPWeb web = site.OpenWeb();
                 {
                     if (web == null)
                     {
