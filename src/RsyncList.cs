@@ -22,50 +22,46 @@ namespace SharePointRsync
         public override void FeatureActivated(SPFeatureReceiverProperties properties)
         {
             SPWeb web = properties.Feature.Parent as SPWeb; // the caller's web, not disposed here
+            try
             {
-                try
-                {
-                    jobName = $"File sync for {web.Title}";
-                    // Removes any job left under the same name so a repeated activation does not
-                    // leave two jobs for one site.
-                    deleteJob(web, jobName);
+                jobName = $"File sync for {web.Title}";
+                // Removes any job left under the same name so a repeated activation does not
+                // leave two jobs for one site.
+                deleteJob(web, jobName);
 
-                    string list = createSyncList(web);
-                    // The job is given the new list's ID as a string, so it stays tied to this
-                    // list even if the list is renamed.
-                    SharePointRsyncJob job = new SharePointRsyncJob(_jobName, web.Site.WebApplication, web.Url, list, false);
-                    SPDailySchedule schedule = new SPDailySchedule();
-                    // The job runs once a day, at a time chosen by the timer service between 03:00
-                    // and 08:00.
-                    schedule.BeginHour = 3;
-                    schedule.EndHour = 8;
-                    job.Schedule = schedule;
-                    job.Title = jobName;
-                    job.Update();
-                    // The web keeps the job's name, so deactivation finds the job after the site is renamed.
-                    web.AllProperties["RsyncJobName"] = jobName;
-                    web.Update();
-                }
-                catch(Exception ex)
-                {
-                    // Undoes the partial work before rethrowing; a list that was never created is
-                    // skipped.
-                    deleteJob(web, _jobName);
-                    web.Lists.TryGetList("File Sync Control")?.Delete();
-                    throw new Exception(ex.Message);
-                }
+                string list = createSyncList(web);
+                // The job is given the new list's ID as a string, so it stays tied to this
+                // list even if the list is renamed.
+                SharePointRsyncJob job = new SharePointRsyncJob(_jobName, web.Site.WebApplication, web.Url, list, false);
+                SPDailySchedule schedule = new SPDailySchedule();
+                // The job runs once a day, at a time chosen by the timer service between 03:00
+                // and 08:00.
+                schedule.BeginHour = 3;
+                schedule.EndHour = 8;
+                job.Schedule = schedule;
+                job.Title = jobName;
+                job.Update();
+                // The web keeps the job's name, so deactivation finds the job after the site is renamed.
+                web.AllProperties["RsyncJobName"] = jobName;
+                web.Update();
+            }
+            catch(Exception ex)
+            {
+                // Undoes the partial work before rethrowing; a list that was never created is
+                // skipped.
+                deleteJob(web, _jobName);
+                web.Lists.TryGetList("File Sync Control")?.Delete();
+                throw new Exception(ex.Message);
             }
         }
 
         public override void FeatureDeactivating(SPFeatureReceiverProperties properties)
         {
             SPWeb web = properties.Feature.Parent as SPWeb; // the caller's web, not disposed here
-            {
-                web.Lists["File Sync Control"].Delete();
-                // The job name kept at activation, so the job is found under any later site title.
-                jobName = (string)web.AllProperties["RsyncJobName"];
-                deleteJob(web, _jobName);
-            }
+            web.Lists["File Sync Control"].Delete();
+            // The job name kept at activation, so the job is found under any later site title.
+            jobName = (string)web.AllProperties["RsyncJobName"];
+            deleteJob(web, _jobName);
         }
 
         public override void FeatureInstalled(SPFeatureReceiverProperties properties)

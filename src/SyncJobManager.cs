@@ -71,25 +71,21 @@ namespace SharePointRsync
         {
             // The site and web stay open: the caller reads the list, its Fields and its ParentWeb.
             SPSite site = new SPSite(listUrl);
+            if (site == null)
             {
-                if (site == null)
-                {
-                    throw new SPException("Unable to locate site.");
-                }
-                SPWeb web = site.OpenWeb();
-                {
-                    if (web == null)
-                    {
-                        throw new SPException("Unable to open web.");
-                    }
-                    SPList list = web.GetList(listUrl);
-                    if (list == null)
-                    {
-                        throw new SPException("Unable to find list.");
-                    }
-                    return list;
-                }
+                throw new SPException("Unable to locate site.");
             }
+            SPWeb web = site.OpenWeb();
+            if (web == null)
+            {
+                throw new SPException("Unable to open web.");
+            }
+            SPList list = web.GetList(listUrl);
+            if (list == null)
+            {
+                throw new SPException("Unable to find list.");
+            }
+            return list;
         }
 
         private static void setJobSchedule(SPListItem item, string jobName, SPJobDefinition job)
