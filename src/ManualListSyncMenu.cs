@@ -18,9 +18,9 @@ namespace SharePointRsync
             {
                 // A list without the "Synchronization Job" content type, or a page with no list
                 // context, fails here and lands in the catch, so the entry is hidden.
-                string guid = list.ContentTypes["Synchronization Job"].Id.ToString();
+                string contentTypeId = list.ContentTypes["Synchronization Job"].Id.ToString();
 
-                if (guid != null)
+                if (contentTypeId != null)
                 {
                     _action = new MenuItemTemplate();
                     _action.Text = "Run all sync jobs now";

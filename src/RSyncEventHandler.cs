@@ -75,7 +75,7 @@ namespace SharePointRsync
                     }
                     else
                     {
-                        if (((string)properties.ListItem["CreateZip"]).ToString().CompareTo("Yes") == 0)
+                        if (((string)properties.ListItem["CreateZip"]).CompareTo("Yes") == 0)
                         {
                             fileName = properties.ListItem.Title + ".zip";
                             SPSecurity.RunWithElevatedPrivileges(delegate()
@@ -112,7 +112,7 @@ namespace SharePointRsync
             {
                 DeleteItemFromDestination(properties);
             }
-            else if (properties.AfterProperties["Title"] != null && properties.ListItem.Title != (string)properties.AfterProperties["Title"] && ((string)properties.ListItem["CreateZip"]).ToString().CompareTo("Yes") == 0)
+            else if (properties.AfterProperties["Title"] != null && properties.ListItem.Title != (string)properties.AfterProperties["Title"] && ((string)properties.ListItem["CreateZip"]).CompareTo("Yes") == 0)
             {
                 DeleteItemFromDestination(properties);
             }
@@ -148,11 +148,7 @@ namespace SharePointRsync
                 {
                     return false;
                 }
-                if (contenttypes.Any(s => {
-                    var contenttypeid = (SPContentTypeId)properties.ListItem["ContentTypeId"];
-                    contenttypeid = contenttypeid.Parent;
-                    return contenttypeid.ToString() == s;
-                }))
+                if (contenttypes.Any(s => ((SPContentTypeId)properties.ListItem["ContentTypeId"]).Parent.ToString() == s))
                 {
                     return true;
                 }
@@ -163,12 +159,12 @@ namespace SharePointRsync
 
         private static void LogError(Exception ex)
         {
-            var logLevel = new SPDiagnosticsCategory("RFAINEventReceiver",
+            var category = new SPDiagnosticsCategory("RFAINEventReceiver",
                       TraceSeverity.Unexpected,
                       EventSeverity.Error);
 
             SPDiagnosticsService diagSvc = SPDiagnosticsService.Local;
-            diagSvc.WriteTrace(0, logLevel, TraceSeverity.Unexpected, ex.Message, ex.StackTrace);
+            diagSvc.WriteTrace(0, category, TraceSeverity.Unexpected, ex.Message, ex.StackTrace);
         }
     }
 }

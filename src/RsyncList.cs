@@ -29,10 +29,10 @@ namespace SharePointRsync
                 // leave two jobs for one site.
                 deleteJob(web, jobName);
 
-                string list = createSyncList(web);
+                string listId = createSyncList(web);
                 // The job is given the new list's ID as a string, so it stays tied to this
                 // list even if the list is renamed.
-                SharePointRsyncJob job = new SharePointRsyncJob(_jobName, web.Site.WebApplication, web.Url, list, false);
+                SharePointRsyncJob job = new SharePointRsyncJob(_jobName, web.Site.WebApplication, web.Url, listId, false);
                 SPDailySchedule schedule = new SPDailySchedule();
                 // The job runs once a day, at a time chosen by the timer service between 03:00
                 // and 08:00.

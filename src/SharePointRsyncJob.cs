@@ -76,7 +76,7 @@ namespace SharePointRsync
                     syncFromUrl = (new SPFieldUrlValue(item["SyncFrom"].ToString())).Url;
 
                 }
-                catch (Exception urlex)
+                catch (Exception)
                 {
                     // Replaces the underlying error with a readable message that ends up in
                     // SyncLog.
@@ -91,7 +91,7 @@ namespace SharePointRsync
                 }
 
                 //Sync
-                Sync sync = new Sync(item, syncListFieldCols, syncFromListFieldCols, _forceOverwrite);
+                new Sync(item, syncListFieldCols, syncFromListFieldCols, _forceOverwrite);
 
             }
             catch (Exception ex)
